@@ -118,10 +118,8 @@ namespace Elnerex.Services.Transformation
             string swfOutputFileLocation = outputFileLocation;
             if (isPDFRequest)
             {
-                // Replace swaps every ".pdf" in the path, not only the extension, so a folder
-                // named like "a.pdf" also changes. The SWF is written beside the requested PDF and
-                // later removed by CreatePDF.
-                swfOutputFileLocation = outputFileLocation.Replace(".pdf", ".swf");
+                // The SWF is written beside the requested PDF and later removed by CreatePDF.
+                swfOutputFileLocation = Path.ChangeExtension(outputFileLocation, ".swf");
             }
             string rawSWFFileLocationTemp = rawSWFFileLocation;
             // Paths holding OtherLetter characters are swapped for a "temp_" plus GUID name in the
@@ -164,7 +162,7 @@ namespace Elnerex.Services.Transformation
                 currentCultureName;
 
             ProcessStartInfo transformationProcessInfo = new ProcessStartInfo();
-            transformationProcessInfo.FileName = "\"" + javaExecutableLocation + "\"";
+            transformationProcessInfo.FileName = javaExecutableLocation;
             // UTF-8 file encoding and a heap of 32 MB to 512 MB are set only for the console run;
             // the socket run passes neither.
             transformationProcessInfo.Arguments = " -Dfile.encoding=UTF-8 -Xms32m -Xmx512m -jar \"" +
@@ -335,7 +333,7 @@ namespace Elnerex.Services.Transformation
             string swfOutputFileLocation = outputFileLocation;
             if (isPDFRequest)
             {
-                swfOutputFileLocation = outputFileLocation.Replace(".pdf", ".swf");
+                swfOutputFileLocation = Path.ChangeExtension(outputFileLocation, ".swf");
             }
             string transformationStatus = string.Empty;
             // The first address for "localhost" is used; the Java tool must connect to that same
@@ -386,7 +384,7 @@ namespace Elnerex.Services.Transformation
                 _factory.Factory();
 
                 ProcessStartInfo transformationProcessInfo = new ProcessStartInfo();
-                transformationProcessInfo.FileName = "\"" + javaExecutableLocation + "\"";
+                transformationProcessInfo.FileName = javaExecutableLocation;
                 transformationProcessInfo.Arguments = " -jar \"" + playerTransformationJavaFileLocation + "\" " + commandLineArguements;
                 transformationProcessInfo.WindowStyle = ProcessWindowStyle.Hidden;
                 // Returns at once in socket mode; the status comes only through the socket.
