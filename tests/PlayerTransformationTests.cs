@@ -6,7 +6,6 @@ using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
-using Elnerex.Services.Transformation;
 using Xunit;
 
 namespace Elnerex.Services.Transformation.Tests
