@@ -2,6 +2,7 @@
 // cannot be had here. It injects the map's XML into the player SWF as a DefineBinaryData tag
 // and reports its status as the tool does: on standard output, or over a socket when a port
 // is given.
+import java.io.ByteArrayInputStream;
 import java.io.ByteArrayOutputStream;
 import java.io.IOException;
 import java.io.OutputStream;
@@ -14,9 +15,8 @@ import java.nio.file.Files;
 import java.nio.file.Path;
 import java.nio.file.Paths;
 import java.util.Arrays;
-import java.util.zip.DataFormatException;
-import java.util.zip.Deflater;
-import java.util.zip.Inflater;
+import java.util.zip.DeflaterOutputStream;
+import java.util.zip.InflaterInputStream;
 
 public class PlayerSwfTransformation {
     static final String COMPLETED = "Player SWF Transformation Completed";
@@ -67,8 +67,10 @@ public class PlayerSwfTransformation {
         boolean compressed = swf[0] == 'C';
         byte[] body;
         try {
-            body = compressed ? inflate(swf) : Arrays.copyOfRange(swf, 8, swf.length);
-        } catch (DataFormatException e) {
+            body = compressed
+                ? new InflaterInputStream(new ByteArrayInputStream(swf, 8, swf.length - 8)).readAllBytes()
+                : Arrays.copyOfRange(swf, 8, swf.length);
+        } catch (IOException e) {
             return FAILED + "not a SWF file " + raw;
         }
         // The movie ends with an End tag, two zero bytes; the new tag goes just before it.
@@ -90,39 +92,14 @@ public class PlayerSwfTransformation {
 
         ByteBuffer header = ByteBuffer.allocate(8).order(ByteOrder.LITTLE_ENDIAN);
         header.put(swf, 0, 4).putInt(8 + newBody.length);
-        try (OutputStream out = Files.newOutputStream(output)) {
-            out.write(header.array());
-            out.write(compressed ? deflate(newBody) : newBody);
+        try (OutputStream file = Files.newOutputStream(output)) {
+            file.write(header.array());
+            OutputStream out = compressed ? new DeflaterOutputStream(file) : file;
+            out.write(newBody);
+            out.close();
         } catch (IOException e) {
             return FAILED + "cannot write " + output;
         }
         return COMPLETED;
-    }
-
-    static byte[] inflate(byte[] swf) throws DataFormatException {
-        Inflater inflater = new Inflater();
-        inflater.setInput(swf, 8, swf.length - 8);
-        ByteArrayOutputStream body = new ByteArrayOutputStream();
-        byte[] buffer = new byte[8192];
-        while (!inflater.finished()) {
-            int count = inflater.inflate(buffer);
-            if (count == 0 && inflater.needsInput()) {
-                throw new DataFormatException("truncated");
-            }
-            body.write(buffer, 0, count);
-        }
-        return body.toByteArray();
-    }
-
-    static byte[] deflate(byte[] body) {
-        Deflater deflater = new Deflater();
-        deflater.setInput(body);
-        deflater.finish();
-        ByteArrayOutputStream compressed = new ByteArrayOutputStream();
-        byte[] buffer = new byte[8192];
-        while (!deflater.finished()) {
-            compressed.write(buffer, 0, deflater.deflate(buffer));
-        }
-        return compressed.toByteArray();
     }
 }
