@@ -49,6 +49,11 @@ namespace Elnerex.Services.Transformation
         private const string ERROR_OUTPUT_PDF = "The output file should be a PDF file.";
         private const string ERROR_OUTPUT_SWF = "The output file should be a SWF file";
 
+        /// <summary>
+        /// Time in microseconds the socket approach waits for the Java tool to connect back.
+        /// </summary>
+        private const int SOCKET_CONNECT_TIMEOUT = 60 * 1000 * 1000;
+
         #endregion
 
         /// <summary>
@@ -390,20 +395,22 @@ namespace Elnerex.Services.Transformation
                 // Returns at once in socket mode; the status comes only through the socket.
                 _factory.Factory().Start(transformationProcessInfo, true);
 
-                // wait here for the socket connection
-                using (Socket mySocket = myListener.AcceptSocket())
+                // wait here for the socket connection; a tool that has not connected in time
+                // leaves the status empty, which fails the export below
+                using (Socket mySocket = myListener.Server.Poll(SOCKET_CONNECT_TIMEOUT, SelectMode.SelectRead)
+                    ? myListener.AcceptSocket() : null)
                 {
                     // read back the transformation status
                     byte[] resultBytes = new Byte[100];
                     // One Receive reads at most 100 bytes; a status split across packets is read
                     // only in part. Bytes are decoded as ASCII, so non-ASCII text would be
                     // garbled.
-                    int bytesReceived = mySocket.Receive(resultBytes);
+                    int bytesReceived = mySocket == null ? 0 : mySocket.Receive(resultBytes);
                     transformationStatus =
                         Encoding.ASCII.GetString(resultBytes, 0, bytesReceived).Trim();
 
                     // Temporary files are removed only after the status arrives, when the tool has
-                    // finished with them.
+                    // finished with them, or once the wait for it has run out.
                     if (rawSWFLocationContainsUnicode && File.Exists(rawSWFFileLocationTemp))
                     {
                         File.Delete(rawSWFFileLocationTemp);
@@ -433,7 +440,7 @@ namespace Elnerex.Services.Transformation
                         CreatePDF(outputFileLocation, swfOutputFileLocation);
                     }
                     // Closing here is repeated by the using block's dispose.
-                    mySocket.Close();
+                    mySocket?.Close();
                 }
             }
             finally

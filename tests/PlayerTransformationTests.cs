@@ -6,6 +6,7 @@ using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
+using System.Threading.Tasks;
 using Xunit;
 
 namespace Elnerex.Services.Transformation.Tests
@@ -51,21 +52,22 @@ namespace Elnerex.Services.Transformation.Tests
             return path;
         }
 
-        private string Run(PlayerTransformation transformation, bool socket, string raw, string output, bool pdf)
+        private string Run(PlayerTransformation transformation, bool socket, string raw, string output, bool pdf,
+            string jar = null)
         {
             string xml = Path.ChangeExtension(raw, ".dmap");
             File.WriteAllText(xml, MAP);
             if (!socket)
             {
                 return transformation.PlayerTransformationConsole(raw, xml, output, pdf,
-                    CultureInfo.InvariantCulture.Name, JAVA, JAR);
+                    CultureInfo.InvariantCulture.Name, JAVA, jar ?? JAR);
             }
             TcpListener probe = new TcpListener(IPAddress.Loopback, 0);
             probe.Start();
             int port = ((IPEndPoint)probe.LocalEndpoint).Port;
             probe.Stop();
             return transformation.PlayerTransformationSocket(raw, xml, output, pdf,
-                CultureInfo.InvariantCulture.Name, port, JAVA, JAR);
+                CultureInfo.InvariantCulture.Name, port, JAVA, jar ?? JAR);
         }
 
         private static bool HoldsMap(string swf)
@@ -125,6 +127,20 @@ namespace Elnerex.Services.Transformation.Tests
                 Run(_transformation, socket, Write("player.swf", Encoding.ASCII.GetBytes("not a movie")), output, false));
             Assert.Equal("Error while exporting. Please try again.", refused.Message);
             Assert.False(File.Exists(output));
+        }
+
+        [Fact]
+        public async Task FailsWhenTheToolNeverConnectsBack()
+        {
+            // java refuses a jar that is not one and exits without reporting on the socket.
+            string jar = Write("tool.jar", Encoding.ASCII.GetBytes("not a jar"));
+            Task<string> export = Task.Run(() =>
+                Run(_transformation, true, Write("地图.swf", PLAYER), Path.Combine(_dir, "out.swf"), false, jar));
+
+            ArgumentException refused =
+                await Assert.ThrowsAsync<ArgumentException>(() => export.WaitAsync(TimeSpan.FromMinutes(2)));
+            Assert.Equal("Error while exporting. Please try again.", refused.Message);
+            Assert.Empty(Directory.GetFiles(_dir, "temp_*"));
         }
 
         [Theory]
