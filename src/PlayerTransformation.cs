@@ -95,7 +95,7 @@ namespace Elnerex.Services.Transformation
             }
             catch (Exception exp)
             {
-                System.Console.WriteLine("Error " + exp.StackTrace);
+                Console.WriteLine("Error " + exp.StackTrace);
             }
         }
 
@@ -236,7 +236,7 @@ namespace Elnerex.Services.Transformation
                 // Only OtherLetter counts, such as CJK or Arabic letters; accented Latin letters
                 // and Cyrillic are Lu or Ll and do not trigger the copy. An empty name returns
                 // false.
-                if (char.GetUnicodeCategory(name[i]) == System.Globalization.UnicodeCategory.OtherLetter)
+                if (char.GetUnicodeCategory(name[i]) == UnicodeCategory.OtherLetter)
                 {
                     returnValue = true;
                     break;
@@ -401,7 +401,7 @@ namespace Elnerex.Services.Transformation
                     ? myListener.AcceptSocket() : null)
                 {
                     // read back the transformation status
-                    byte[] resultBytes = new Byte[100];
+                    byte[] resultBytes = new byte[100];
                     // One Receive reads at most 100 bytes; a status split across packets is read
                     // only in part. Bytes are decoded as ASCII, so non-ASCII text would be
                     // garbled.
