@@ -298,7 +298,7 @@ namespace Elnerex.Services.Transformation
                 throw new ArgumentException(ERROR_PLAYER_JAVA_SERVICE);
             }
 
-            // Extension checks are case-sensitive and ordinal to the current culture, so ".PDF" or
+            // Extension checks are case-sensitive and compared in the current culture, so ".PDF" or
             // ".SWF" are rejected.
             if (isPDFRequest && !outputFileLocation.EndsWith(".pdf"))
             {
